@@ -146,6 +146,14 @@ namespace Evvevo.Data.EntityFrameworkCore
         {
             return SetStatusAsDeletedAsync(predicate, CancellationToken.None);
         }
+        /// <summary>
+        /// Sets StatusId to -1 in one set-based UPDATE, like ExecuteDeleteAsync: the global filter
+        /// applies, tracked entities are not changed and no SaveChangesAsync is needed.
+        /// </summary>
+        public virtual Task<int> SetStatusAsDeletedAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken)
+        {
+            return AsQueryable(predicate).ExecuteUpdateAsync(s => s.SetProperty(x => x.StatusId, -1), cancellationToken);
+        }
 
         public virtual Task<int> SetStatusAsDeletedAsync(TKey id)
         {
