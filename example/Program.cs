@@ -27,10 +27,9 @@ if (notes.Count > 0)
     await repository.SetStatusAsDeletedAsync(notes[0].Id);
 }
 
-// The global filter applies only to calls that pass a predicate.
 repository.SetGlobalFilter(repository.NonDeletedItemsFilter);
-Console.WriteLine($"{await repository.CountAsync(x => true)} left");
-foreach (var note in repository.Where(x => true))
+Console.WriteLine($"{await repository.CountAsync()} left");
+foreach (var note in repository.AsQueryable())
 {
     Console.WriteLine(JsonConvert.SerializeObject(note));
 }

@@ -18,7 +18,7 @@ namespace Evvevo.Data.Tests
         }
 
         [Fact]
-        public async Task GlobalFilter_AppliesToGetAndToCallsWithAPredicateOnly()
+        public async Task GlobalFilter_AppliesToGetAndToCallsWithOrWithoutAPredicate()
         {
             var items = await SaveItemsAsync("kept", "deleted");
             items[1].StatusId = -1;
@@ -29,8 +29,10 @@ namespace Evvevo.Data.Tests
             Assert.Same(items[0], await Repository.GetAsync(items[0].Id));
             Assert.Equal(1, await Repository.CountAsync(x => true));
             Assert.False(await Repository.AnyAsync(x => x.Text == "deleted"));
-            Assert.Equal(2, await Repository.CountAsync());
-            Assert.Equal(2, Repository.AsQueryable().Count());
+            Assert.Equal(1, await Repository.CountAsync());
+            Assert.Equal(1, Repository.AsQueryable().Count());
+            Repository.SetGlobalFilter(x => x.Text == "none");
+            Assert.False(await Repository.AnyAsync());
 
             Repository.SetGlobalFilter(null!);
             Assert.Equal(2, await Repository.CountAsync(x => true));

@@ -37,14 +37,13 @@ namespace Evvevo.Data.EntityFrameworkCore
 
         public IQueryable<TEntity> AsQueryable(Expression<Func<TEntity, bool>> predicate = null)
         {
-            // The global filter is combined only when a predicate is also given.
-            if (GlobalFilter != null && predicate != null)
+            // The global filter is combined with the predicate, or applies alone when none is given.
+            if (GlobalFilter != null)
             {
-                predicate = PredicateBuilder.And(GlobalFilter, predicate);
+                predicate = predicate == null ? GlobalFilter : PredicateBuilder.And(GlobalFilter, predicate);
             }
 
-            // A null predicate returns the whole set unfiltered, even when a global filter is set.
-            // This means AnyAsync() and CountAsync() without a predicate ignore the global filter.
+            // With no predicate and no global filter, the whole set is returned.
             if (predicate == null)
             {
                 return DbSet.AsQueryable();
