@@ -74,12 +74,9 @@ namespace Evvevo.Data.EntityFrameworkCore
         {
             var entity = await DbSet.FindAsync(key.Cast<object>().ToArray(), cancellationToken);
 
-            var filteredEntity =
-                (GlobalFilter != null && entity != null)
-                    ? new[] { entity }.AsQueryable().FirstOrDefault(GlobalFilter)
-                    : entity;
-
-            return filteredEntity;
+            return (GlobalFilter != null && entity != null)
+                ? new[] { entity }.AsQueryable().FirstOrDefault(GlobalFilter)
+                : entity;
         }
 
         public virtual Task<bool> AnyAsync()
@@ -113,8 +110,7 @@ namespace Evvevo.Data.EntityFrameworkCore
         }
         public virtual Task<long> CountAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken)
         {
-            var filtered = AsQueryable(predicate);
-            return filtered.LongCountAsync(cancellationToken);
+            return AsQueryable(predicate).LongCountAsync(cancellationToken);
         }
 
 
